@@ -19,8 +19,8 @@ namespace ZapyaService
         public void Start()
         {
             loggers.loger.Instance.Info("CmdServer.Start()");
-            String path = Process.GetCurrentProcess().MainModule.FileName;
-            int pos = path.LastIndexOf("\\");
+            String path = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            int pos = path.LastIndexOf(Path.DirectorySeparatorChar);
             String dir = path.Substring(0, pos);
             Directory.SetCurrentDirectory(dir);
             loggers.loger.Instance.Info(Directory.GetCurrentDirectory());

@@ -58,9 +58,9 @@ namespace ZapyaService
             {
                 fileName = "devcon_win7_x86_r.exe";
             }
-            string path = Process.GetCurrentProcess().MainModule.FileName;
-            // Keeps the trailing backslash so the file name can be appended directly.
-            int index = path.LastIndexOf("\\");
+            string path = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            // Keeps the trailing separator so the file name can be appended directly.
+            int index = path.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
             path = path.Substring(0, index + 1);
             path = path + fileName;
 
