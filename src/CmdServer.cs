@@ -350,6 +350,12 @@ namespace ZapyaService
                 {
                     byte[] buf = new byte[PKT_LEN];
                     int cnt = stream.Read(buf, 0, PKT_LEN);
+                    // A packet may arrive in several segments: read on until it is whole or the
+                    // client closes.
+                    for (int n = cnt; n > 0 && cnt < PKT_LEN; cnt += n)
+                    {
+                        n = stream.Read(buf, cnt, PKT_LEN - cnt);
+                    }
                     if (cnt <= 0)
                     {
                         client.Close();

@@ -502,10 +502,10 @@ namespace ZapyaService
             }
             catch (Exception e)
             {
-                // An error while checking reports "no repair", so a failing COM query cannot start
-                // a repair loop.
+                // An error while checking calls for a repair, so it is never taken for working
+                // sharing; IcsLite's try count bounds the repairs.
                 LOGGER.Instance.Error("IsNeedRepair Error: " + e.Message);
-                return false;
+                return true;
             }
         }
         /// <summary>
@@ -535,7 +535,7 @@ namespace ZapyaService
             catch (Exception e)
             {
                 LOGGER.Instance.Error("IsNeedRepairAgain Error: " + e.Message);
-                return false;
+                return true;
             }
         }
         
@@ -824,9 +824,9 @@ namespace ZapyaService
             }
 
             ClearQueue();
+            IcsState = CmdClient.ICS_OPENING;  //434需要返回这个值用于显示状态
             var e = new NetworkEventArgs(Guid.Empty, NetworkEvent.OPEN_ICS);
             Enqueue(e);
-            IcsState = CmdClient.ICS_OPENING;  //434需要返回这个值用于显示状态
             return CmdClient.ICS_OPENING;
         }
 
@@ -976,8 +976,8 @@ namespace ZapyaService
 
         /// <summary>
         /// Waits up to 300 ms per round. After 1000 rounds with no event (about 300 s) it checks
-        /// whether the client process is still alive. If the client is gone, it queues a close and
-        /// the loop ends.
+        /// whether the client process is still alive. If the client is gone, it closes sharing here
+        /// and the loop ends.
         /// </summary>
         private void MessageDispatcher(object sender, DoWorkEventArgs e)
         {
@@ -1001,7 +1001,8 @@ namespace ZapyaService
                             }
                             else
                             {
-                                CloseIcs();
+                                // No event is handled after this loop, so the close runs here.
+                                CloseIcsSync();
                                 LOGGER.Instance.Error("client abnormal exit");
                                 break;
                             }

@@ -209,9 +209,9 @@ namespace ZapyaService
             {
                 int r = ZapyaDll.OpenICSNative.Invoke(name_public, name_private);
 
-                // A configuration that already reports sharing on counts as success, whatever code
-                // the helper returned.
-                if(ncProp.iConfig.SharingEnabled)
+                // A configuration that already reports sharing of the requested kind counts as
+                // success, whatever code the helper returned.
+                if(ncProp.iConfig.SharingEnabled && ncProp.iConfig.SharingConnectionType == csType)
                 {
                     ok = true;
                 }

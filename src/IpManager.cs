@@ -50,19 +50,21 @@ namespace ZapyaService
         {
             try
             {
-                ManagementClass mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
-                ManagementObjectCollection moc = mc.GetInstances();
-                foreach (ManagementObject mo in moc)
+                using (ManagementClass mc = new ManagementClass("Win32_NetworkAdapterConfiguration"))
+                using (ManagementObjectCollection moc = mc.GetInstances())
                 {
-                    string settingID = (string)mo["SettingID"];
-                    Guid tGuid = GuidWrapper.Parse(settingID);
-                    if (guid.Equals(tGuid))
+                    foreach (ManagementObject mo in moc)
                     {
-                        if ((bool)mo["IPEnabled"])
+                        string settingID = (string)mo["SettingID"];
+                        Guid tGuid = GuidWrapper.Parse(settingID);
+                        if (guid.Equals(tGuid))
                         {
-                            return mo;
+                            if ((bool)mo["IPEnabled"])
+                            {
+                                return mo;
+                            }
+                            break;
                         }
-                        break;
                     }
                 }
             }

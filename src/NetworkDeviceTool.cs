@@ -28,12 +28,13 @@ namespace ZapyaService
 
                 ObjectQuery oQuery = new ObjectQuery("select AddressWidth from Win32_Processor");
 
-                ManagementObjectSearcher oSearcher = new ManagementObjectSearcher(oMs, oQuery);
-                ManagementObjectCollection oReturnCollection = oSearcher.Get();
-
-                foreach (ManagementObject oReturn in oReturnCollection)
+                using (ManagementObjectSearcher oSearcher = new ManagementObjectSearcher(oMs, oQuery))
+                using (ManagementObjectCollection oReturnCollection = oSearcher.Get())
                 {
-                    info = oReturn["AddressWidth"].ToString();
+                    foreach (ManagementObject oReturn in oReturnCollection)
+                    {
+                        info = oReturn["AddressWidth"].ToString();
+                    }
                 }
 
                 return info;
@@ -412,8 +413,8 @@ namespace ZapyaService
         }
 
         /// <summary>
-        /// Every physical adapter is included, enabled or not; an adapter with no GUID would make
-        /// the parse fail.
+        /// Every physical adapter that reports a GUID is included, enabled or not; one with no GUID
+        /// is left out.
         /// </summary>
         public static List<Guid> GetPhysicalAdapterIds()
         {
@@ -425,6 +426,10 @@ namespace ZapyaService
             foreach (ManagementObject mo in lists)
             {
                 id = (string)mo["GUID"];
+                if (id == null)
+                {
+                    continue;
+                }
                 ids.Add(GuidWrapper.Parse(id));
             }
 

@@ -127,7 +127,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -142,9 +142,16 @@ namespace System.Management
         {
             return objects.GetEnumerator();
         }
+
+        /// <summary>
+        /// Holds no system resources here.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string className;
 
@@ -156,6 +163,10 @@ namespace System.Management
         public ManagementObjectCollection GetInstances()
         {
             return new ManagementObjectCollection(className);
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -184,7 +195,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ObjectQuery query;
 
@@ -196,6 +207,10 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             return new ManagementObjectCollection(Regex.Match(query.QueryString, @"from\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

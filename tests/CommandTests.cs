@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Stubs;
@@ -15,6 +16,7 @@ namespace ZapyaService.Tests
     public class CommandTests
     {
         const string HOTSPOT = "Local Area Connection* 12";
+        static readonly string LOG = Path.Combine(Path.GetDirectoryName(typeof(CmdServer).Assembly.Location), "zapyaservice.log");
 
         [Fact]
         public void ProtocolErrorsAreAnswered()
@@ -35,6 +37,14 @@ namespace ZapyaService.Tests
                 c.Write(Client.Packet(new JObject { ["CMD"] = 9, ["NO_RESULT_FLAG"] = 1 }));
                 Thread.Sleep(300);
                 Assert.Equal("not implement", (string)c.Exchange(Client.Packet(new JObject { ["CMD"] = 99 }))["MSG"]);
+            }
+            // A packet that arrives in two segments is read whole.
+            byte[] packet = Client.Packet(new JObject { ["CMD"] = 9 });
+            using (Client c = new Client())
+            {
+                c.Write(packet.Take(12).ToArray());
+                Thread.Sleep(300);
+                Assert.Equal("reset network ok", (string)c.Exchange(packet.Skip(12).ToArray())["MSG"]);
             }
         }
 
@@ -99,6 +109,22 @@ namespace ZapyaService.Tests
         }
 
         [Fact]
+        public void WatchdogClosesIcsWhenTheClientIsGone()
+        {
+            int start = File.ReadAllText(LOG).Length;
+            Assert.Equal(CmdClient.ICS_OPENING, (int)Client.Send(new { CMD = 3 })["CODE"]);
+            // No packet is sent while waiting: each one starts the idle time of about 300 s again.
+            string log = "";
+            for (int i = 0; i < 360 && !log.Contains("client abnormal exit"); i++)
+            {
+                Thread.Sleep(1000);
+                log = File.ReadAllText(LOG).Substring(start);
+            }
+            Assert.Contains("client abnormal exit", log);
+            Assert.Contains("TRY CLOSE ICS", log);
+        }
+
+        [Fact]
         public void InstallUpdateStartsThePackage()
         {
             string script = Path.Combine(Path.GetTempPath(), "zapya-update.sh");
@@ -144,7 +170,7 @@ namespace ZapyaService.Tests
             using (new MachineBackup())
             {
                 Assert.Equal(0, (int)Client.Send(new { CMD = 12 })["RESULT"]);
-                string log = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(CmdServer).Assembly.Location), "zapyaservice.log"));
+                string log = File.ReadAllText(LOG);
                 foreach (string step in new[] { "disable all sharing", "stop hostednetwork True", "disable virtual wifi True",
                     "enable virtual wifi True", "enable physical wifi True", "stop ics service", "start ics service" })
                 {

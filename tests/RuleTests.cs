@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using NETCONLib;
 using NETWORKLIST;
 using Newtonsoft.Json.Linq;
+using Stubs;
 using Xunit;
 using ZapyaService;
 
@@ -99,6 +101,21 @@ namespace ZapyaService.Tests
                 Assert.Equal(22, (int)MachineBackup.Adapter("Local Area Connection* 12")["ConfigManagerErrorCode"]);
                 Assert.True(NetworkDeviceTool.EnableVirtualWifi());
                 Assert.Equal(0, (int)MachineBackup.Adapter("Local Area Connection* 12")["ConfigManagerErrorCode"]);
+            }
+        }
+
+        [Fact]
+        public void PhysicalAdapterIdsLeaveOutAnAdapterWithNoGuid()
+        {
+            using (new MachineBackup())
+            {
+                MachineFile.Change(m =>
+                {
+                    ((JArray)m["Win32_NetworkAdapter"]).Add(new JObject { ["NetConnectionID"] = "Ethernet 2", ["PhysicalAdapter"] = true });
+                    return true;
+                });
+                Assert.Equal(new[] { "Ethernet", "Wi-Fi" }.Select(n => new Guid((string)MachineBackup.Adapter(n)["GUID"])),
+                    NetworkDeviceTool.GetPhysicalAdapterIds());
             }
         }
     }

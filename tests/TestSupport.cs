@@ -45,9 +45,10 @@ namespace ZapyaService.Tests
             stream.ReadTimeout = 60000;
             Write(packet);
             byte[] reply = new byte[CmdServer.PKT_LEN];
-            for (int got = 0; got < reply.Length;)
+            // A closed connection ends the read with the reply unfilled.
+            for (int got = 0, n = 1; got < reply.Length && n > 0; got += n)
             {
-                got += stream.Read(reply, got, reply.Length - got);
+                n = stream.Read(reply, got, reply.Length - got);
             }
             JObject obj;
             Assert.True(CmdServer.BytesToJObject(reply, out obj));
